@@ -137,7 +137,7 @@ namespace VAgent.Installer
                             else if(string.Equals(serverResponseResult.ToString(), HttpManager.TOKEN_EXPIRED_CODE))
                             {
                                 // token expired
-                                this.HttpGetRequest(Consts.VREFRESH_TOKEN_URI, true);
+                                this.HttpGetRequest(this.m_Parameters.Hostname + Consts.VREFRESH_TOKEN_URI, true);
                             }
                         }
                     }
