@@ -30,7 +30,7 @@ namespace VAgent.Installer.Stubs
         /// <summary>
         /// The machines registered so far
         /// </summary>
-        public List<Dictionary<string, object>> Machines = new List<Dictionary<string, object>>();
+        public List<Dictionary<string, object>> Machines { get; private set; }
 
         /// <summary>
         /// Start the server: PREFIX SECRET_KEY PACKAGE_FILE [TOKEN_LIFETIME_SECONDS]
@@ -55,6 +55,7 @@ namespace VAgent.Installer.Stubs
             this.m_SecretKey = i_SecretKey;
             this.m_PackageFile = i_PackageFile;
             this.m_TokenLifetime = TimeSpan.FromSeconds(i_TokenLifetimeSeconds);
+            this.Machines = new List<Dictionary<string, object>>();
             this.m_Listener.Prefixes.Add(i_Prefix);
         }
 

@@ -80,12 +80,12 @@ namespace VAgent.Installer.Tests
         public void ExpiredTokenIsRefreshed()
         {
             string hostname;
-            ApiServer server = StandIn.StartServer(out hostname, 1);
+            ApiServer server = StandIn.StartServer(out hostname, 2);
             HttpManager manager = StandIn.Manager(hostname, "LocalAgent");
             string anonymousToken = manager.GetAnonymousToken(Consts.eAgentType.LocalAgent);
 
             Assert.True(manager.Register(Consts.eAgentType.LocalAgent, anonymousToken));
-            Thread.Sleep(1500);
+            Thread.Sleep(2500);
             Assert.True(manager.Register(Consts.eAgentType.LocalAgent, anonymousToken));
             Assert.True(manager.DownloadFileFromServer(DOWNLOAD_URI, Path.GetTempFileName()));
             Assert.Single(server.Machines);

@@ -13,6 +13,9 @@ namespace VAgent.Installer.Tests
         private string m_Name;
         private object m_OldValue;
 
+        /// <summary>
+        /// Set the value
+        /// </summary>
         public RegistryValue(string i_Path, string i_Name, string i_Value)
         {
             this.m_Path = i_Path;
@@ -20,11 +23,17 @@ namespace VAgent.Installer.Tests
             this.m_OldValue = this.set(i_Value);
         }
 
+        /// <summary>
+        /// Put the old value back (delete the value when there was none)
+        /// </summary>
         public void Dispose()
         {
             this.set(this.m_OldValue);
         }
 
+        /// <summary>
+        /// Set or delete the value, giving the one it replaces
+        /// </summary>
         private object set(object i_Value)
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(this.m_Path))
