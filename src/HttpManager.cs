@@ -15,6 +15,7 @@ namespace VAgent.Installer
     {
         private string m_Token = string.Empty;
         private string m_AnonymousToken = string.Empty;
+        private bool m_IsRegisterRetry = false;
 
         private const string VTOKEN_KEY = "Eltario-Token";
         public const string AUTHENTICATION_CODE = "AUTH_MODEL_NOT_EXIST";
@@ -79,7 +80,7 @@ namespace VAgent.Installer
 
                         using (Stream responseStream = responseHttp.GetResponseStream())
                         {
-                            using (StreamReader reader = new StreamReader(responseStream, Encoding.Default))
+                            using (StreamReader reader = new StreamReader(responseStream, Encoding.UTF8))
                             {
                                 result = reader.ReadToEnd();
                                 reader.Close();
@@ -91,7 +92,7 @@ namespace VAgent.Installer
                     }
                 }
             }
-            catch (WebException webx)
+            catch (WebException webx) when (webx.Response != null)
             {
                 using (WebResponse webResponse = webx.Response)
                 {
@@ -127,12 +128,14 @@ namespace VAgent.Installer
                         var serverResponseResult = JsonUtil.ExtractValueFromDictionary(jsonParser["serverResponseResult"], "serverResponseResultCode");
                         if (serverResponseResult != null)
                         {
-                            if (string.Equals(serverResponseResult.ToString(), HttpManager.AUTHENTICATION_CODE) || string.Equals(serverResponseResult.ToString(), HttpManager.BAD_TOKEN_CODE))
+                            if (!this.m_IsRegisterRetry && (string.Equals(serverResponseResult.ToString(), HttpManager.AUTHENTICATION_CODE) || string.Equals(serverResponseResult.ToString(), HttpManager.BAD_TOKEN_CODE)))
                             {
                                 // no token or bad token
-                                // get new anonymous token and register
+                                // get new anonymous token and register once more
+                                this.m_IsRegisterRetry = true;
                                 string anonymousToken = this.GetAnonymousToken(m_AgentType);
                                 this.Register(m_AgentType, anonymousToken);
+                                this.m_IsRegisterRetry = false;
                             }
                             else if(string.Equals(serverResponseResult.ToString(), HttpManager.TOKEN_EXPIRED_CODE))
                             {
@@ -194,10 +197,12 @@ namespace VAgent.Installer
                                 }
                             }
                         }
+
+                        response.Close();
                     }
                 }
             }
-            catch (WebException webx)
+            catch (WebException webx) when (webx.Response != null)
             {
                 using (WebResponse webResponse = webx.Response)
                 {

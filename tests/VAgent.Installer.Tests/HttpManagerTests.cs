@@ -73,7 +73,19 @@ namespace VAgent.Installer.Tests
 
             Assert.True(StandIn.Manager(hostname, "LocalAgent").Register(Consts.eAgentType.LocalAgent, "never-issued"));
             Assert.Single(server.Machines);
+            Assert.False(StandIn.Manager(hostname, "LocalAgent", "other-key").Register(Consts.eAgentType.LocalAgent, "never-issued"));
             server.Stop();
+        }
+
+        [Fact]
+        public void UnreachableBackEndGivesEmptyAnswers()
+        {
+            string hostname;
+            StandIn.StartServer(out hostname).Stop();
+            HttpManager manager = StandIn.Manager(hostname, "LocalAgent");
+
+            Assert.Empty(manager.HttpRequest(hostname + "/eltario-endpoint-api/endpoint/register", "POST", "{}"));
+            Assert.Empty(manager.HttpGetRequest(hostname + Consts.VREFRESH_TOKEN_URI));
         }
 
         [Fact]
