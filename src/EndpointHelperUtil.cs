@@ -62,15 +62,20 @@ namespace VAgent.Installer
 
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-                if (searcher != null)
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
                 {
-                    foreach (ManagementObject x in searcher.Get())
+                    if (searcher != null)
                     {
-                        if (!string.IsNullOrEmpty(x["Caption"].ToString()))
+                        using (ManagementObjectCollection collection = searcher.Get())
                         {
-                            result = x["Caption"].ToString();
-                            break;
+                            foreach (ManagementObject x in collection)
+                            {
+                                if (!string.IsNullOrEmpty(x["Caption"].ToString()))
+                                {
+                                    result = x["Caption"].ToString();
+                                    break;
+                                }
+                            }
                         }
                     }
                 }
@@ -126,10 +131,12 @@ namespace VAgent.Installer
 
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(i_Path);
-                if (rk != null)
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(i_Path))
                 {
-                    result = (string)rk.GetValue(i_Key);
+                    if (rk != null)
+                    {
+                        result = (string)rk.GetValue(i_Key);
+                    }
                 }
             }
             catch
@@ -191,10 +198,12 @@ namespace VAgent.Installer
                 DriveInfo _driveInfo = DriveInfo.GetDrives().FirstOrDefault();
                 if (_driveInfo != null && !string.IsNullOrEmpty(_driveInfo.Name))
                 {
-                    ManagementObject _managemenetObject = new ManagementObject
-                    ("win32_logicaldisk.deviceid=\"" + _driveInfo.Name.ToArray()[0].ToString() + ":\"");
-                    _managemenetObject.Get();
-                    result = _managemenetObject["VolumeSerialNumber"].ToString();
+                    using (ManagementObject _managemenetObject = new ManagementObject
+                    ("win32_logicaldisk.deviceid=\"" + _driveInfo.Name.ToArray()[0].ToString() + ":\""))
+                    {
+                        _managemenetObject.Get();
+                        result = _managemenetObject["VolumeSerialNumber"].ToString();
+                    }
                 }
             }
             catch
@@ -248,10 +257,13 @@ namespace VAgent.Installer
                 info.RedirectStandardOutput = true;
                 info.UseShellExecute = false;
                 info.CreateNoWindow = true;
-                Process proc = new Process();
-                proc.StartInfo = info;
-                proc.Start();
-                result = proc.StandardOutput.ReadToEnd().Replace("UUID", string.Empty).Trim().ToUpper();
+                using (Process proc = new Process())
+                {
+                    proc.StartInfo = info;
+                    proc.Start();
+                    result = proc.StandardOutput.ReadToEnd().Replace("UUID", string.Empty).Trim().ToUpper();
+                    proc.WaitForExit();
+                }
             }
             catch
             {
@@ -270,11 +282,13 @@ namespace VAgent.Installer
 
             try
             {
-                ManagementClass mc = new ManagementClass("win32_processor");
-                foreach (ManagementObject mo in mc.GetInstances())
+                using (ManagementClass mc = new ManagementClass("win32_processor"))
                 {
-                    result = mo.Properties["processorID"].Value.ToString();
-                    break;
+                    foreach (ManagementObject mo in mc.GetInstances())
+                    {
+                        result = mo.Properties["processorID"].Value.ToString();
+                        break;
+                    }
                 }
             }
             catch
