@@ -103,8 +103,8 @@ namespace VAgent.Installer
 
             try
             {
-                string productName = (string)GetHKLMString("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ProductName");
-                string csdVersion = (string)GetHKLMString("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "CSDVersion");
+                string productName = GetHKLMString("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ProductName");
+                string csdVersion = GetHKLMString("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "CSDVersion");
                 
                 if (!string.IsNullOrEmpty(productName))
                 {
@@ -311,7 +311,7 @@ namespace VAgent.Installer
                 FileVersionInfo version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
                 if (!string.IsNullOrEmpty(version.ProductVersion))
                 {
-                    userAgent = string.Format("Eltario/{0}", (object)version.ProductVersion);
+                    userAgent = string.Format("Eltario/{0}", version.ProductVersion);
                 }
             }
             catch

@@ -49,14 +49,12 @@ namespace VAgent.Installer
             {
                 if (!string.IsNullOrEmpty(i_URL) && !string.IsNullOrEmpty(i_Method) && !string.IsNullOrEmpty(i_Json))
                 {
-                    string requestStr = i_Json;
-
                     HttpWebRequest requestHttp = (HttpWebRequest)HttpWebRequest.Create(i_URL);
                     requestHttp.Method = i_Method;
                     requestHttp.UserAgent = EndpointHelperUtil.GetUserAgent();
                     requestHttp.Headers.Add(VTOKEN_KEY, i_IsAnonymousToken ? m_AnonymousToken : m_Token);
 
-                    byte[] byteData = UTF8Encoding.UTF8.GetBytes(requestStr);
+                    byte[] byteData = UTF8Encoding.UTF8.GetBytes(i_Json);
                     requestHttp.ContentType = "application/json";
                     requestHttp.ContentLength = byteData.Length;
                     requestHttp.ProtocolVersion = HttpVersion.Version11;
@@ -96,7 +94,6 @@ namespace VAgent.Installer
             {
                 using (WebResponse webResponse = webx.Response)
                 {
-                    HttpWebResponse httpResponse = (HttpWebResponse)webResponse;
                     using (Stream newstream = webResponse.GetResponseStream())
                     using (StreamReader sr = new StreamReader(newstream))
                     {
@@ -206,7 +203,6 @@ namespace VAgent.Installer
             {
                 using (WebResponse webResponse = webx.Response)
                 {
-                    HttpWebResponse httpResponse = (HttpWebResponse)webResponse;
                     using (Stream newstream = webResponse.GetResponseStream())
                     using (StreamReader sr = new StreamReader(newstream))
                     {

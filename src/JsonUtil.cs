@@ -17,7 +17,7 @@ namespace VAgent.Installer
         /// <returns>Dictionary result</returns>
         public static Dictionary<string, object> JsonParser(string i_Json)
         {
-            Dictionary<string, object> result = new Dictionary<string, object>(); ;
+            Dictionary<string, object> result = new Dictionary<string, object>();
 
             if (!string.IsNullOrEmpty(i_Json))
             {
