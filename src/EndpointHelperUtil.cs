@@ -195,14 +195,14 @@ namespace VAgent.Installer
 
             try
             {
-                DriveInfo _driveInfo = DriveInfo.GetDrives().FirstOrDefault();
-                if (_driveInfo != null && !string.IsNullOrEmpty(_driveInfo.Name))
+                DriveInfo driveInfo = DriveInfo.GetDrives().FirstOrDefault();
+                if (driveInfo != null && !string.IsNullOrEmpty(driveInfo.Name))
                 {
-                    using (ManagementObject _managemenetObject = new ManagementObject
-                    ("win32_logicaldisk.deviceid=\"" + _driveInfo.Name.ToArray()[0].ToString() + ":\""))
+                    using (ManagementObject managementObject = new ManagementObject
+                    ("win32_logicaldisk.deviceid=\"" + driveInfo.Name.ToArray()[0].ToString() + ":\""))
                     {
-                        _managemenetObject.Get();
-                        result = _managemenetObject["VolumeSerialNumber"].ToString();
+                        managementObject.Get();
+                        result = managementObject["VolumeSerialNumber"].ToString();
                     }
                 }
             }
@@ -223,17 +223,17 @@ namespace VAgent.Installer
 
             try
             {
-                string macAddresses =
+                string macAddress =
                     NetworkInterface.GetAllNetworkInterfaces()
                         .Where(nic => nic.OperationalStatus == OperationalStatus.Up).Select(
                             nic => nic.GetPhysicalAddress().ToString()).FirstOrDefault();
 
-                if (!string.IsNullOrEmpty(macAddresses))
+                if (!string.IsNullOrEmpty(macAddress))
                 {
                     const string pattern = "(.{2})(.{2})(.{2})(.{2})(.{2})(.{2})";
                     const string substitution = @"$1:$2:$3:$4:$5:$6";
 
-                    result = Regex.Replace(macAddresses, pattern, substitution);
+                    result = Regex.Replace(macAddress, pattern, substitution);
                 }
             }
             catch
